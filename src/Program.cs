@@ -12,7 +12,7 @@ namespace Launcher
         {
             string downloadFile = args[0];
             Uri uri = new Uri(downloadFile);
-            downloadFile += "?mode=msiinstalled";
+            downloadFile += (uri.Query == string.Empty ? "?" : "&") + "mode=msiinstalled";
             string target = Path.Combine(Path.GetTempPath(),
 "{0}");
             string launcherPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Microsoft Silverlight", "sllauncher.exe");
@@ -42,7 +42,7 @@ namespace Launcher
 
             if (download)
             {
-				Process.Start(launcherPath, "/uninstall /origin:\"" + downloadFile + "\"");
+				Process.Start(launcherPath, "/uninstall /origin:\"" + downloadFile + "\"").WaitForExit();
 				
 				using (WebClient wc = new WebClient())
                 {
@@ -53,7 +53,7 @@ namespace Launcher
 
 					using (FileStream stream = NtfsAlternateStream.OpenWrite(target + ":etag"))
 					{
-						byte[] data = System.Text.Encoding.UTF8.GetBytes(eTag);
+						byte[] data = System.Text.Encoding.UTF8.GetBytes(eTag ?? string.Empty);
 						stream.Write(data, 0, data.Length);
 					}
 
@@ -68,7 +68,7 @@ namespace Launcher
             WebRequest wr = System.Net.WebRequest.Create(downloadFile);
             wr.Method = "HEAD";
             WebHeaderCollection hdr = wr.GetResponse().Headers;
-            return hdr["ETag"].Replace("\"", string.Empty).Replace(":","_");
+            return hdr["ETag"]?.Replace("\"", string.Empty).Replace(":","_");
         }
 
     }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Launcher.Tests
 {
-	public class LauncherTests : IDisposable
+	public class LauncherTests
 	{
 		private readonly HttpListener listener = new HttpListener();
 		private readonly string temp = Directory.CreateTempSubdirectory().FullName;
@@ -27,17 +27,12 @@ namespace Launcher.Tests
 				while (true)
 				{
 					HttpListenerContext context = listener.GetContext();
-					context.Response.Headers["ETag"] = eTag;
+					if (eTag != null)
+						context.Response.Headers["ETag"] = eTag;
 					gets += context.Request.HttpMethod == "GET" ? 1 : 0;
 					context.Response.Close(new byte[] { 1, 2, 3 }, false);
 				}
 			});
-		}
-
-		public void Dispose()
-		{
-			listener.Close();
-			Directory.Delete(temp, true);
 		}
 
 		private string Launch()
@@ -77,6 +72,8 @@ namespace Launcher.Tests
 			File.Delete(target + ":etag");
 			Launch();
 			Assert.Equal(3, gets);
+			eTag = null;
+			Assert.Contains("/emulate:", Launch());
 		}
 	}
 }
