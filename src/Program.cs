@@ -65,7 +65,7 @@ namespace Launcher
 
         private static string GetEtag(string downloadFile)
         {
-            WebRequest wr = System.Net.WebRequest.Create(downloadFile);
+            WebRequest wr = WebRequest.Create(downloadFile);
             wr.Method = "HEAD";
             WebHeaderCollection hdr = wr.GetResponse().Headers;
             return hdr["ETag"]?.Replace("\"", string.Empty).Replace(":","_");
